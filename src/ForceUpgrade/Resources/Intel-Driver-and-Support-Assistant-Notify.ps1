@@ -7,8 +7,8 @@ $toastXml = @"
 <toast scenario="reminder">
   <visual>
     <binding template="ToastGeneric">
-      <text>Intel Driver &amp; Support Assistant</text>
-      <text>The upgrade could not finish. Please install Intel Driver &amp; Support Assistant again.</text>
+      <text>Upgrade failed</text>
+      <text>The upgrade could not finish. Please run the installer again.</text>
     </binding>
   </visual>
   <actions>
