@@ -56,6 +56,7 @@ namespace ForceUpgrade
         private const string NOTIFY_FALLBACK_SCRIPT_RESOURCE_NAME = "ForceUpgrade.Resources.Intel-Driver-and-Support-Assistant-Notify-Fallback.ps1";
         private const string EMBEDDED_INSTALLER_RESOURCE_NAME = "Intel-Driver-and-Support-Assistant-Embedded-Installer.exe";
         private const int ERROR_DISK_FULL_HRESULT = unchecked((int)0x80070070);
+        private static readonly string _powerShellFilepath = Path.Combine(Environment.SystemDirectory, @"WindowsPowerShell\v1.0\powershell.exe");
 
         /// <summary>
         /// Every product code found by the five uninstall searches, kept free of duplicates by
@@ -189,6 +190,7 @@ namespace ForceUpgrade
             string resultDetail = null;
             Exception exception = null;
             string exceptionMessage = null;
+            string installerFilepath = null;
 
             try
             {
@@ -245,8 +247,9 @@ namespace ForceUpgrade
 
                 HelperMethods.LogMessage("Extracting embedded installer...");
                 // A fresh random path for each run. The file is deleted after the installer exits,
-                // and a failed delete is only logged.
-                var installerFilepath = SelfUpdateController.GetSavedInstallerRandomFilepath();
+                // or in the finally block when extracting or running it throws, and a failed
+                // delete is only logged.
+                installerFilepath = SelfUpdateController.GetSavedInstallerRandomFilepath();
                 ExtractEmbeddedInstaller(installerFilepath);
                 // _toVersion stays null if the version cannot be read, or if the run fails before
                 // this point. It is sent as-is in telemetry.
@@ -326,6 +329,11 @@ namespace ForceUpgrade
                 telemetryAction = TelemetryAction.Error;
                 exitCode = -6;
                 exception = e;
+            }
+            finally
+            {
+                // Already deleted on the normal path; a missing file counts as deleted.
+                HelperMethods.DeleteInstaller(installerFilepath);
             }
 
             // Recorded on every outcome, success or failure, after the try block finishes.
@@ -408,8 +416,8 @@ namespace ForceUpgrade
 
                 var startInfo = new ProcessStartInfo()
                 {
-                    FileName = "powershell.exe",
-                    Arguments = notificationScriptFilepath,
+                    FileName = _powerShellFilepath,
+                    Arguments = $"-File \"{notificationScriptFilepath}\"",
                     UseShellExecute = false,
                     CreateNoWindow = true,
                     RedirectStandardError = true
@@ -479,7 +487,7 @@ namespace ForceUpgrade
                 script = script.Replace(SCRIPT_ID_PLACEHOLDER, appId);
                 var startInfo = new ProcessStartInfo()
                 {
-                    FileName = "powershell.exe",
+                    FileName = _powerShellFilepath,
                     Arguments = script,
                     UseShellExecute = false,
                     CreateNoWindow = true,
@@ -523,7 +531,7 @@ namespace ForceUpgrade
                 StartApps.StartInfo.CreateNoWindow = true;
                 StartApps.StartInfo.RedirectStandardOutput = true;
                 StartApps.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                StartApps.StartInfo.FileName = "powershell.exe";
+                StartApps.StartInfo.FileName = _powerShellFilepath;
                 StartApps.StartInfo.Arguments = "Get-StartApps";
                 StartApps.Start();
 
@@ -868,17 +876,17 @@ namespace ForceUpgrade
                     try
                     {
                         process.Kill();
-                        HelperMethods.LogMessage("Killed " + process.MainModule?.FileName);
+                        HelperMethods.LogMessage("Killed " + process.ProcessName);
                         numTerminated++;
                     }
                     catch (InvalidOperationException)
                     {
-                        HelperMethods.LogMessage(process.MainModule?.FileName + " already terminated");
+                        HelperMethods.LogMessage(process.ProcessName + " already terminated");
                         numTerminated++;
                     }
                     catch (Win32Exception e)
                     {
-                        HelperMethods.LogMessage($"{e.GetType()} while killing {process.MainModule?.FileName}: {e}");
+                        HelperMethods.LogMessage($"{e.GetType()} while killing {process.ProcessName}: {e}");
                         _actions |= (before ? TelemetryForceUpgradeInstallerActions.KillProcessFailedBefore :
                             TelemetryForceUpgradeInstallerActions.KillProcessFailedDuring);
                         _telemetryController.RecordException(
@@ -886,7 +894,7 @@ namespace ForceUpgrade
                     }
                     catch (Exception e)
                     {
-                        HelperMethods.LogMessage($"{e.GetType()} while killing {process.MainModule?.FileName}: {e}");
+                        HelperMethods.LogMessage($"{e.GetType()} while killing {process.ProcessName}: {e}");
                         _actions |= (before ? TelemetryForceUpgradeInstallerActions.KillProcessFailedBeforeOther :
                             TelemetryForceUpgradeInstallerActions.KillProcessFailedDuringOther);
                         _telemetryController.RecordException(
@@ -895,14 +903,14 @@ namespace ForceUpgrade
                 }
 
                 HelperMethods.LogMessage($"Killed {numTerminated} already running IDSA installers");
-                // The Partial flag is set only when some, but not all, processes were terminated.
-                // Every other count falls to the Complete flag.
+                // The Partial flag is set only when some, but not all, processes were terminated,
+                // and the Complete flag only when all of them were.
                 if (numTerminated > 0 && numTerminated < processes.Count)
                 {
                     _actions |= (before ? TelemetryForceUpgradeInstallerActions.KillProcessPartialBefore :
                         TelemetryForceUpgradeInstallerActions.KillProcessPartialDuring);
                 }
-                else
+                else if (numTerminated == processes.Count)
                 {
                     _actions |= (before ? TelemetryForceUpgradeInstallerActions.KillProcessCompleteBefore :
                         TelemetryForceUpgradeInstallerActions.KillProcessCompleteDuring);

@@ -61,6 +61,7 @@ namespace ForceUpgrade.Tests
             var log = File.ReadAllText(Directory.GetFiles(programDir, "Intel®_Driver_&_Support_Assistant_Force_Upgrade_*.log").Single());
             var extractedInstaller = log.Split('\n').Single(line => line.Contains("Deleted extracted installer")).Split(' ').Last().Trim();
             Assert.False(File.Exists(extractedInstaller));
+            Assert.Contains("Killed 1 already running IDSA installers", log);
             Assert.Contains("InstallationTelemetryController: Failed to record event", log);
             Assert.EndsWith("Exited 0", log.Trim());
             Assert.Contains(Directory.GetFiles(EventLogPath, "*", SearchOption.AllDirectories).Select(File.ReadAllText), entry => entry.Contains("Source: DSAService")
