@@ -7,7 +7,9 @@ using Microsoft.Win32;
 using System;
 using System.IO;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -65,6 +67,15 @@ namespace ForceUpgrade.Tests
         }
 
         [Fact]
+        public void SetInstallationIdStoresTheFirstId()
+        {
+            var installationId = Guid.NewGuid().ToString();
+
+            Assert.True(_installationTelemetryController.SetInstallationId(installationId));
+            Assert.Equal(installationId, StoredInstallationId());
+        }
+
+        [Fact]
         public void ABadArgValueLeavesTheOtherArgsParsed()
         {
             var details = _installationTelemetryController.GetDetailsFromArgs(new[] { "dsaSourceEnvironment=nowhere", "DSAREQUESTINITIATOR=unknown", "dsaInvokedProgramName=FORCEUPGRADE" });
@@ -111,6 +122,40 @@ namespace ForceUpgrade.Tests
                 }
             }
             Assert.Contains($"GET {uri} returned 500", File.ReadAllText(LogFilePath));
+        }
+
+        [Fact]
+        public async Task CredentialsSetOnTheDynamicProxyAnswerTheProxysChallenge()
+        {
+            var portFinder = new TcpListener(IPAddress.Loopback, 0);
+            portFinder.Start();
+            var port = ((IPEndPoint)portFinder.LocalEndpoint).Port;
+            portFinder.Stop();
+            Environment.SetEnvironmentVariable("http_proxy", $"http://127.0.0.1:{port}/");
+            try
+            {
+                using (var listener = new HttpListener())
+                using (var client = new HttpClient(new HttpClientHandler { Proxy = new DynamicProxy { Credentials = new NetworkCredential("user", "secret") } }))
+                {
+                    listener.Prefixes.Add($"http://*:{port}/");
+                    listener.Start();
+                    var sent = client.GetAsync("http://telemetry.example/v2/force-upgrade/success");
+                    var challenged = await listener.GetContextAsync();
+                    challenged.Response.StatusCode = 407;
+                    challenged.Response.AddHeader("Proxy-Authenticate", "Basic realm=\"proxy\"");
+                    challenged.Response.Close();
+                    var answer = listener.GetContextAsync();
+                    Assert.Same(answer, await Task.WhenAny(answer, sent));
+                    var answered = await answer;
+                    Assert.Equal("Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes("user:secret")), answered.Request.Headers["Proxy-Authorization"]);
+                    answered.Response.Close();
+                    Assert.True((await sent).IsSuccessStatusCode);
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("http_proxy", null);
+            }
         }
 
         private Intel.DSA.CommonCore.Models.Telemetry.InitializedInstallationTelemetryResult Initialize(params string[] args)

@@ -5,10 +5,12 @@ namespace Intel.DSA.CommonCore.Controllers.Network
 {
     /// <summary>
     /// Every member calls WebRequest.GetSystemWebProxy at call time, so the system proxy settings
-    /// current at each call apply.
+    /// current at each call apply. Credentials set on it are kept, and used for every call.
     /// </summary>
     public class DynamicProxy : IWebProxy
     {
+        private ICredentials _credentials;
+
         public static IWebProxy Proxy
         {
             get
@@ -20,11 +22,11 @@ namespace Intel.DSA.CommonCore.Controllers.Network
         {
             get
             {
-                return Proxy.Credentials;
+                return _credentials ?? Proxy.Credentials;
             }
             set
             {
-                Proxy.Credentials = value;
+                _credentials = value;
             }
         }
 

@@ -226,12 +226,21 @@ namespace Intel.DSA.CommonCore.Controllers.SelfUpdate
 
             try
             {
-                ManagementObjectSearcher query = new ManagementObjectSearcher($"Select * From Win32_Process Where ParentProcessID={processId}");
-                foreach (ManagementObject item in query.Get())
+                using (ManagementObjectSearcher query = new ManagementObjectSearcher($"Select * From Win32_Process Where ParentProcessID={processId}"))
+                using (ManagementObjectCollection items = query.Get())
                 {
-                    // Convert.ToInt32 accepts the boxed uint. Any failure, such as a child exiting
-                    // meanwhile, stops the loop and returns only the children found so far.
-                    childProcesses.Add(Process.GetProcessById(Convert.ToInt32(item["ProcessID"])));
+                    foreach (ManagementObject item in items)
+                    {
+                        try
+                        {
+                            // Convert.ToInt32 accepts the boxed uint.
+                            childProcesses.Add(Process.GetProcessById(Convert.ToInt32(item["ProcessID"])));
+                        }
+                        catch (ArgumentException)
+                        {
+                            // The child exited meanwhile; the others are still listed.
+                        }
+                    }
                 }
             }
             catch

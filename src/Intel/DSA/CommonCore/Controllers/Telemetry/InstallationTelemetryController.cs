@@ -220,9 +220,10 @@ namespace Intel.DSA.CommonCore.Controllers.Telemetry
         {
             try
             {
-                var currentInstallationId = GetInstallationId();
-                // The comparison ignores case because stored IDs are lowercase while the caller's
-                // may use uppercase hex. An equal ID skips the registry write.
+                // A missing key or value reads as null, so the first ID is written too.
+                var currentInstallationId = _registryController.GetStringValue(RegistryHive.LocalMachine, "Software\\Intel\\Driver and Support Assistant", "InstallationId");
+                // The comparison ignores case because stored IDs may differ in case from the
+                // caller's. An equal ID skips the registry write.
                 bool equal = string.Compare(currentInstallationId, installationId, StringComparison.OrdinalIgnoreCase) == 0;
 
                 if (equal)
