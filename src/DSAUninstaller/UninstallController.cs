@@ -596,9 +596,10 @@ namespace DSAUninstaller
                 {
                     try
                     {
-                        // HasExited can throw if the process handle cannot be read. That also
+                        // Kill does not wait, so each tray gets up to 10 seconds to exit.
+                        // WaitForExit can throw if the process handle cannot be read. That also
                         // counts as a failure.
-                        if (!tray.HasExited)
+                        if (!tray.WaitForExit(10000))
                         {
                             HelperMethods.LogMessage("StopTray failed to kill process " + tray.ProcessName);
                             noErrorStopping = false;
@@ -658,6 +659,7 @@ namespace DSAUninstaller
                         {
                             HelperMethods.LogMessage("Uninstall of " + bundleCachePath + " timed out");
                             failureMessages.Add("Time out, version: " + dsaVersion);
+                            successfulUninstall = false;
                             i++;
                             continue;
                         }
@@ -714,6 +716,7 @@ namespace DSAUninstaller
                         {
                             HelperMethods.LogMessage("Uninstall of " + productGuid + " timed out");
                             failureMessages.Add("MSI time out, version: " + dsaVersion);
+                            successfulUninstall = false;
                             i++;
                             continue;
                         }
