@@ -575,12 +575,12 @@ namespace ForceUpgrade
                 // Format "B" gives the braced GUID form, "{xxxxxxxx-xxxx-xxxx-xxxx-xxxxxxxxxxxx}".
                 // That keeps these codes comparable as strings in MergeProductCodes.
                 MergeProductCodes(new List<string>(productCodes.Select(pc => pc.ToString("B"))));
-                var installerCachePaths = _uninstallController.GetInstallerCachePaths(productCodes, out var burnSearchMethods);
+                var installerCachePaths = _uninstallController.GetInstallerCachePaths(productCodes, out var dsaVersions);
                 if (installerCachePaths.Any())
                 {
                     _actions |= TelemetryForceUpgradeInstallerActions.UpgradeCodeLookupUninstall;
                     HelperMethods.LogMessage("Uninstalling software found via upgrade code lookup");
-                    if (!_uninstallController.RunUninstallers(installerCachePaths, burnSearchMethods, out var failedUninstallers))
+                    if (!_uninstallController.RunUninstallers(installerCachePaths, dsaVersions, out var failedUninstallers))
                     {
                         _actions |= TelemetryForceUpgradeInstallerActions.UpgradeCodeLookupUninstallFailed;
                         // Succeeded is also set when only some uninstallers failed, so Failed plus
@@ -619,14 +619,14 @@ namespace ForceUpgrade
             {
                 HelperMethods.LogMessage("Searching for product codes via upgrade code search");
                 var searchedProductCodes = _uninstallController.GetDsaProductCodesViaUpgradeCodeSearch(out var burnInstallerCachePaths,
-                    out var burnSearchMethods);
+                    out var dsaVersions);
                 MergeProductCodes(searchedProductCodes);
 
                 if (searchedProductCodes.Any())
                 {
                     _actions |= TelemetryForceUpgradeInstallerActions.UpgradeCodeSearchUninstall;
                     HelperMethods.LogMessage("Uninstalling software found via upgrade code search");
-                    if (!_uninstallController.RunUninstallers(burnInstallerCachePaths, burnSearchMethods, out var failedUninstallers))
+                    if (!_uninstallController.RunUninstallers(burnInstallerCachePaths, dsaVersions, out var failedUninstallers))
                     {
                         _actions |= TelemetryForceUpgradeInstallerActions.UpgradeCodeSearchUninstallFailed;
                         // Same partial rule as the upgrade code lookup: Failed and Succeeded are
@@ -662,14 +662,14 @@ namespace ForceUpgrade
             try
             {
                 HelperMethods.LogMessage("Searching for product codes with known DisplayNames");
-                var productCodes = _uninstallController.SearchForProductCodesByDisplayName(out var displayNames);
+                var productCodes = _uninstallController.SearchForProductCodesByDisplayName(out var dsaVersions);
                 MergeProductCodes(productCodes);
 
                 if (productCodes.Any())
                 {
                     _actions |= TelemetryForceUpgradeInstallerActions.DisplayNameSearchUninstall;
                     HelperMethods.LogMessage("Uninstalling software with known DisplayNames");
-                    if (!_uninstallController.UninstallProductCodesViaMsiExec(productCodes, displayNames, out var failedUninstalls))
+                    if (!_uninstallController.UninstallProductCodesViaMsiExec(productCodes, dsaVersions, out var failedUninstalls))
                     {
                         _actions |= TelemetryForceUpgradeInstallerActions.DisplayNameSearchUninstallFailed;
                         // Failed and Succeeded are both set when some, but not all, of the product
@@ -746,14 +746,14 @@ namespace ForceUpgrade
             try
             {
                 HelperMethods.LogMessage("Searching for orphaned product codes in SOFTWARE\\Classes\\Installer\\Dependencies by known DisplayNames");
-                var orphanedDependenciesProductCodes = _uninstallController.SearchForOrphanedDependentProductCodes(out var dependentPaths);
+                var orphanedDependenciesProductCodes = _uninstallController.SearchForOrphanedDependentProductCodes(out var dsaVersions);
                 MergeProductCodes(orphanedDependenciesProductCodes);
 
                 if (orphanedDependenciesProductCodes.Any())
                 {
                     _actions |= TelemetryForceUpgradeInstallerActions.DependentOrphanDisplayNameSearchUninstall;
                     HelperMethods.LogMessage("Uninstalling orphaned product codes from SOFTWARE\\Classes\\Installer\\Dependencies");
-                    if (!_uninstallController.UninstallProductCodesViaMsiExec(orphanedDependenciesProductCodes, dependentPaths, out var failedDependentUninstalls))
+                    if (!_uninstallController.UninstallProductCodesViaMsiExec(orphanedDependenciesProductCodes, dsaVersions, out var failedDependentUninstalls))
                     {
                         _actions |= TelemetryForceUpgradeInstallerActions.DependentOrphanDisplayNameSearchUninstallFailed;
                         // Failed and Succeeded are both set when some, but not all, of the
