@@ -131,7 +131,7 @@ namespace DSAUninstaller
         /// </summary>
         public List<string> GetEncodedProductCodes(List<string> productCodes)
         {
-            HelperMethods.LogMessage(("Getting encoded Product ids"));
+            HelperMethods.LogMessage("Getting encoded Product ids");
             List<string> encodedProductCodes = SearchForEncodedProductCodes(productCodes);
             List<string> prodEncodedProductCodes = SearchForEncodedProductCodesByPackageName();
             List<string> encodedCollectiveProductCodes = new List<string>();
@@ -267,15 +267,15 @@ namespace DSAUninstaller
             List<string> productCodes = idsaProductCodes.Union(dotsProductCodes, StringComparer.OrdinalIgnoreCase).ToList();
 
             //Some products have unicode
-            List<string> dsaUpgradeCodes = _registryController.GetSubkeyInSearchPathWithMatchingValue(Microsoft.Win32.RegistryHive.LocalMachine
+            List<string> idsaDisplayNameProductCodes = _registryController.GetSubkeyInSearchPathWithMatchingValue(Microsoft.Win32.RegistryHive.LocalMachine
                                                                                , uninstallPath
                                                                                , DISPLAY_NAME
                                                                                , IDSA_DISPLAY_NAME);
-            foreach (string productCode in dsaUpgradeCodes)
+            foreach (string productCode in idsaDisplayNameProductCodes)
                 {
                     HelperMethods.LogMessage($"Found IDSA product code {productCode} in RegistryPath {uninstallPath}, ValueName: {DISPLAY_NAME}, ValueData: {IDSA_DISPLAY_NAME}");
                 }
-            productCodes = productCodes.Union(dsaUpgradeCodes, StringComparer.OrdinalIgnoreCase).ToList();
+            productCodes = productCodes.Union(idsaDisplayNameProductCodes, StringComparer.OrdinalIgnoreCase).ToList();
             if (productCodes.Count == 0)
                 {
                     HelperMethods.LogMessage($"Did not find any product codes by DisplayName in {uninstallPath}");
