@@ -130,7 +130,7 @@ namespace DSAUninstaller
             // The lock name comes from the GuidAttribute of the assembly that contains this class.
             // That attribute must be present, or GetValue(0) throws.
             GuidAttribute attribute = (GuidAttribute)Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(GuidAttribute), false).GetValue(0);
-            string uniqueId = attribute.Value.ToString();
+            string uniqueId = attribute.Value;
             // The "Global\" prefix makes the mutex visible across all logon sessions, so the lock
             // is per machine, not per user session. The result looks like "Global\{<guid>}".
             string appMutexName = $"Global\\{{{uniqueId}}}";

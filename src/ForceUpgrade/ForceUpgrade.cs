@@ -958,8 +958,7 @@ namespace ForceUpgrade
         {
             try
             {
-                FileVersionInfo myFileVersionInfo = FileVersionInfo.GetVersionInfo(installerFilepath);
-                return myFileVersionInfo.ProductVersion;
+                return FileVersionInfo.GetVersionInfo(installerFilepath).ProductVersion;
             }
             catch (Exception e)
             {
